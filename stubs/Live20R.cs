@@ -1,8 +1,8 @@
 /*
  * Stand-in for the ZKTeco Live20R fingerprint reader and its SDK, which are a device and are not rebuilt here.
  * The "reader" is a folder named by the environment setting SYREVEX_READER_DIR: each image file dropped there
- * is one read (taken oldest name first, then removed). The template is the image reduced to 32x32 grey levels;
- * two templates score 0-100 by the correlation of those levels, and merging averages the reads.
+ * is one read (taken in name order once it is half a second old, so that a copy in progress is not read, then
+ * removed). The template is the image reduced to 32x32 grey levels; two templates score 0-100 by the correlation of those levels, and merging averages the reads.
  */
 using System;
 using System.Drawing;
@@ -17,7 +17,7 @@ namespace SyreVex {
   // Returns null while no finger is on the reader.
   public Bitmap Capture(out byte[] template){
    template=null;if(folder==null)throw new InvalidOperationException("Live20R is not open");
-   string[] files=Directory.GetFiles(folder);if(files.Length==0)return null;Array.Sort(files,StringComparer.Ordinal);
+   string[] files=Array.FindAll(Directory.GetFiles(folder),p=>DateTime.UtcNow-File.GetLastWriteTimeUtc(p)>TimeSpan.FromMilliseconds(500));if(files.Length==0)return null;Array.Sort(files,StringComparer.Ordinal);
    byte[] raw=File.ReadAllBytes(files[0]);File.Delete(files[0]);
    Bitmap image;using(MemoryStream m=new MemoryStream(raw))using(Image i=Image.FromStream(m))image=new Bitmap(i);
    template=new byte[Side*Side];using(Bitmap small=new Bitmap(image,Side,Side))for(int y=0;y<Side;y++)for(int x=0;x<Side;x++){Color c=small.GetPixel(x,y);template[y*Side+x]=(byte)((c.R*30+c.G*59+c.B*11)/100);}
