@@ -161,7 +161,7 @@ namespace SyreVex.Tests {
   [Fact]
   public void ResendAtCurrentTimeWritesRowForSameBranchOnly() {
    var stale = Queued("T001", DateTimeOffset.Now.AddHours(-1));
-   Assert.Throws<Exception>(() => db.ResendStampAtCurrentTime(stale, new LoginSession { Username = "admin", Branch = "001" }));
+   Assert.Equal("ต้องเข้าสู่ระบบด้วยบัญชีสาขาเดียวกับรายการนี้ก่อนส่ง", Assert.Throws<Exception>(() => db.ResendStampAtCurrentTime(stale, new LoginSession { Username = "admin", Branch = "001" })).Message);
    var login = db.Login("t_clerk", "pw");
    store.BeginStampAttempt(stale, login.Username);
    store.StampConfirmed(stale, db.ResendStampAtCurrentTime(stale, login).Name);
