@@ -27,8 +27,7 @@ namespace SyreVex.Tests {
    Sql("INSERT INTO username(username,password,branchno,finger) VALUES (?,?,?,?),(?,?,?,?)", "t_admin", "pw", "T01", "Y", "t_clerk", "pw", "T01", "N");
    Sql("INSERT INTO employee(empno,prefix,empfname,emplname) VALUES (?,?,?,?),(?,?,?,?)", "T001", "นาย", "ทดสอบ", "หนึ่ง", "T002", "นาง", "ทดสอบ", "สอง");
    Sql("INSERT INTO empbranchfinger(empno,branchfinger) VALUES (?,?)", "T001", "T01");
-   string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyreVex", "FingerprintPostgresV3");
-   if (Directory.Exists(root)) Directory.Delete(root, true);
+   Directory.Delete(new Store().Root, true);
    store = new Store();
    Directory.CreateDirectory(reader);
    Environment.SetEnvironmentVariable("SYREVEX_READER_DIR", reader);
