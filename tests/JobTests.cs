@@ -34,6 +34,18 @@ namespace SyreVex.Tests {
   }
  }
 
+ public class ConnectionTests : Fixture {
+  [Fact]
+  public void SavedSettingsOnFirstDriverChoiceLogInUntilCleared() {
+   config.driver = "";
+   var tested = new Database(config); tested.Test(); tested.TestExistingSchema();
+   config.SaveProtected();
+   Assert.Equal("T01", new Database(DbConfig.Load()).Login("t_clerk", "pw").Branch);
+   DbConfig.ClearRemembered();
+   Assert.Equal("กรุณากรอก Host, Database และ User ของ PostgreSQL", Assert.Throws<Exception>(() => DbConfig.Load()).Message);
+  }
+ }
+
  public class LoginTests : Fixture {
   [Fact]
   public void ChecksPasswordAndFingerRight() {

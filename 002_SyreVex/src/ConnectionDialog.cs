@@ -54,8 +54,6 @@ namespace SyreVex {
       driver.DropDownStyle=ComboBoxStyle.DropDownList;
       driver.Items.Add("เลือกอัตโนมัติ");
       foreach(var d in Database.InstalledDrivers())driver.Items.Add(d);
-      // Where the registry lists no drivers (Mono), the driver named in the settings is kept as a choice.
-      if(!string.IsNullOrWhiteSpace(initial.driver)&&!driver.Items.Contains(initial.driver))driver.Items.Add(initial.driver);
       driver.SelectedIndex=0;
       for(int i=1;i<driver.Items.Count;i++)if(Convert.ToString(driver.Items[i])==initial.driver)driver.SelectedIndex=i;
       ssl.DropDownStyle=ComboBoxStyle.DropDownList;
