@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace SyreVex.Tests {
@@ -43,6 +45,21 @@ namespace SyreVex.Tests {
    Assert.Equal("T01", new Database(DbConfig.Load()).Login("t_clerk", "pw").Branch);
    DbConfig.ClearRemembered();
    Assert.Equal("กรุณากรอก Host, Database และ User ของ PostgreSQL", Assert.Throws<Exception>(() => DbConfig.Load()).Message);
+  }
+
+  // After a green message (the queue was cleared), a refused test is shown in the error colour.
+  [Fact]
+  public void RefusalAfterClearedQueueIsNotShownAsSuccess() {
+   int queued = 1;
+   using (var dialog = new ConnectionDialog(new DbConfig(), c => true, () => queued, () => queued = 0)) {
+    Func<string, object> field = name => typeof(ConnectionDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+    var click = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+    click.Invoke(field("clear"), new object[] { EventArgs.Empty });
+    click.Invoke(field("test"), new object[] { EventArgs.Empty });
+    var result = (Label)field("result");
+    Assert.Equal("กรุณากรอก Host, Database และ User ของ PostgreSQL", result.Text);
+    Assert.NotEqual(Theme.Green, result.ForeColor);
+   }
   }
  }
 

@@ -84,7 +84,7 @@ namespace SyreVex {
       queue.Controls.Add(queueInfo);queue.Controls.Add(view);queue.Controls.Add(clear);
       view.Click+=delegate{
         if(busy||viewPending==null)return;
-        try{viewPending();RefreshQueue();}catch(Exception ex){result.Text=ex.Message;}
+        try{viewPending();RefreshQueue();}catch(Exception ex){result.Text=ex.Message;result.ForeColor=Color.FromArgb(181,76,48);}
       };
       main.Controls.Add(queue,0,9);main.SetColumnSpan(queue,2);main.RowStyles.Add(new RowStyle(SizeType.Absolute,56));
       RefreshQueue();
@@ -142,6 +142,7 @@ namespace SyreVex {
                     candidate = Read();
                     candidate.Validate();
                 } catch (Exception ex) {
+                    result.ForeColor = Color.FromArgb(181, 76, 48);
                     result.Text = ex.Message;
                     return;
                 }
@@ -180,6 +181,7 @@ namespace SyreVex {
                         return;
                     }
                     if (canApply != null && !canApply(cfg)) {
+                        result.ForeColor = Color.FromArgb(181, 76, 48);
                         result.Text =
                             "ยังมีคิวลงเวลาของฐานข้อมูลเดิม กรุณาจัดการคิวก่อนเปลี่ยน Host หรือ Database";
                         return;
@@ -197,6 +199,7 @@ namespace SyreVex {
                     DialogResult = DialogResult.OK;
                     Close();
                 } catch (Exception ex) {
+                    result.ForeColor = Color.FromArgb(181, 76, 48);
                     result.Text = ex.Message;
                 }
             });
