@@ -14,7 +14,7 @@ using Xunit;
 namespace SyreVex.Tests {
  public abstract class Fixture : IDisposable {
   public static readonly string Repo = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Fixture).Assembly.Location), "..", "..", ".."));
-  protected readonly DbConfig config = new JavaScriptSerializer().Deserialize<DbConfig>(File.ReadAllText(Path.Combine(Repo, "002_SyreVex", "config.json")));
+  protected readonly DbConfig config = new JavaScriptSerializer().Deserialize<DbConfig>(File.ReadAllText(Path.Combine(Repo, "SyreVex", "config.json")));
   protected readonly Database db;
   protected readonly Store store;
   protected readonly string reader = Path.Combine(Path.GetTempPath(), "syrevex-reader-" + Guid.NewGuid().ToString("N"));

@@ -17,7 +17,7 @@ namespace SyreVex.Tests {
 
   [Fact]
   public void ReportsConnectionAndSchemaOk() {
-   int code; string output = Run(Path.Combine(Repo, "001_SyreVex", "bin", "Release", "CheckDatabase.exe"), out code);
+   int code; string output = Run(Path.Combine(Repo, "CheckDatabase", "bin", "Release", "CheckDatabase.exe"), out code);
    Assert.Equal(0, code);
    Assert.Contains("PostgreSQL connection: OK", output);
    Assert.Contains("5-argument function: OK", output);
@@ -27,8 +27,8 @@ namespace SyreVex.Tests {
   public void BadPasswordGivesReadableMessage() {
    string folder = Path.Combine(Path.GetTempPath(), "syrevex-check-" + Guid.NewGuid().ToString("N"));
    Directory.CreateDirectory(folder);
-   File.Copy(Path.Combine(Repo, "001_SyreVex", "bin", "Release", "CheckDatabase.exe"), Path.Combine(folder, "CheckDatabase.exe"));
-   File.WriteAllText(Path.Combine(folder, "config.json"), File.ReadAllText(Path.Combine(Repo, "001_SyreVex", "config.json")).Replace("\"password\":\"syrevex\"", "\"password\":\"wrong\""));
+   File.Copy(Path.Combine(Repo, "CheckDatabase", "bin", "Release", "CheckDatabase.exe"), Path.Combine(folder, "CheckDatabase.exe"));
+   File.WriteAllText(Path.Combine(folder, "config.json"), File.ReadAllText(Path.Combine(Repo, "CheckDatabase", "config.json")).Replace("\"password\":\"syrevex\"", "\"password\":\"wrong\""));
    int code; string output = Run(Path.Combine(folder, "CheckDatabase.exe"), out code);
    Directory.Delete(folder, true);
    Assert.Equal(1, code);
