@@ -104,7 +104,7 @@ namespace SyreVex {
         /// A stored employee_name wins; otherwise the code is looked up in this station's enrolled
         /// fingers under Gate.
         /// </summary>
-        string Name(Stamp item){if(!string.IsNullOrEmpty(item.employee_name))return item.employee_name;bool lockTaken=false;try{Monitor.Enter(store.Gate,ref lockTaken);Finger f=store.Data.Fingers.Find(x=>x.Code==item.employee_code);return f==null?"ไม่มีชื่อในข้อมูลเครื่องนี้":f.Name;}finally{if(lockTaken)Monitor.Exit(store.Gate);}}
+        string EmployeeName(Stamp item){if(!string.IsNullOrEmpty(item.employee_name))return item.employee_name;lock(store.Gate){Finger f=store.Data.Fingers.Find(x=>x.Code==item.employee_code);return f==null?"ไม่มีชื่อในข้อมูลเครื่องนี้":f.Name;}}
         /// <summary>
         /// Checks run in order: confirmed, then any other delivery mark, then age. If
         /// max_replay_age_seconds were 600, a scan taken 15 minutes ago or with an unparsable time
@@ -115,13 +115,13 @@ namespace SyreVex {
         /// The copy is taken under Gate, but each row's Tag keeps the same Stamp object as the
         /// store, so Clear and Send act on the stored entry.
         /// </summary>
-        void Reload(){List<Stamp> pending;bool lockTaken=false;try{Monitor.Enter(store.Gate,ref lockTaken);pending=new List<Stamp>(store.Data.Pending);}finally{if(lockTaken)Monitor.Exit(store.Gate);}grid.Rows.Clear();foreach(Stamp item in pending){int row=grid.Rows.Add(item.employee_code,Name(item),DateText(item.scanned_at),item.branch,QueueStatus(item),string.IsNullOrEmpty(item.last_error)?item.delivery=="confirmed"?"ลงเวลาเรียบร้อยแล้ว":"ไม่มีรายละเอียดจากรุ่นเดิม":item.last_error);grid.Rows[row].Tag=item;}notice.Text="รายการค้าง "+pending.Count+" รายการ • เลือกแถวเพื่อตรวจสอบกับประวัติบน dashboard\n"+(login==null?"เข้าสู่ระบบก่อน แล้วกดดูรายการค้างจากหน้าสแกนเพื่อส่งข้อมูล":"การส่งใช้เวลาปัจจุบันของฐานข้อมูล ต้องตรวจ dashboard ก่อนเพื่อป้องกันลงเวลาซ้ำ");ShowDetails();UpdateButtons();}
+        void Reload(){List<Stamp> pending;lock(store.Gate)pending=new List<Stamp>(store.Data.Pending);grid.Rows.Clear();foreach(Stamp item in pending){int row=grid.Rows.Add(item.employee_code,EmployeeName(item),DateText(item.scanned_at),item.branch,QueueStatus(item),string.IsNullOrEmpty(item.last_error)?item.delivery=="confirmed"?"ลงเวลาเรียบร้อยแล้ว":"ไม่มีรายละเอียดจากรุ่นเดิม":item.last_error);grid.Rows[row].Tag=item;}notice.Text="รายการค้าง "+pending.Count+" รายการ • เลือกแถวเพื่อตรวจสอบกับประวัติบน dashboard\n"+(login==null?"เข้าสู่ระบบก่อน แล้วกดดูรายการค้างจากหน้าสแกนเพื่อส่งข้อมูล":"การส่งใช้เวลาปัจจุบันของฐานข้อมูล ต้องตรวจ dashboard ก่อนเพื่อป้องกันลงเวลาซ้ำ");ShowDetails();UpdateButtons();}
         void ShowDetails(){Stamp item=Selected();details.Text=item==null?"ไม่มีรายการค้าง":"รหัสรายการ: "+item.event_id+" • ผู้สแกนเดิม: "+item.login_user+" • นิ้ว: "+item.hand+" "+item.finger_name+Environment.NewLine+"สแกนเดิม: "+DateText(item.scanned_at)+" • ส่งล่าสุด: "+DateText(item.last_attempt_at)+" • ผู้ส่งล่าสุด: "+item.last_attempt_user+Environment.NewLine+"รายละเอียด: "+(string.IsNullOrEmpty(item.last_error)?(item.delivery=="confirmed"?"ฐานข้อมูลบันทึกสำเร็จแล้ว เคลียร์คิวได้โดยไม่ส่งซ้ำ":"คิวรุ่นเก่าอาจไม่มีข้อผิดพลาดเก็บไว้ กรุณาเทียบ dashboard"):item.last_error);}
         /// <summary>
         /// An empty saved target never matches, so sending stays off until the state records which
         /// database it belongs to.
         /// </summary>
-        bool SameTarget(){bool lockTaken=false;try{Monitor.Enter(store.Gate,ref lockTaken);return !string.IsNullOrEmpty(store.Data.DbTarget)&&store.Data.DbTarget==database.Config.Target;}finally{if(lockTaken)Monitor.Exit(store.Gate);}}
+        bool SameTarget(){lock(store.Gate)return !string.IsNullOrEmpty(store.Data.DbTarget)&&store.Data.DbTarget==database.Config.Target;}
         /// <summary>
         /// Clear needs only a selected row, so a confirmed entry whose removal failed can still be
         /// cleared. Sending also needs a login for the scan's branch, the same database target and
