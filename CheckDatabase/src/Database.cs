@@ -50,7 +50,7 @@ public sealed class Database {
     }
     private OdbcCommand Command(OdbcConnection c,OdbcTransaction tx,string sql,params object[] args){
         OdbcCommand cmd=new OdbcCommand(sql,c,tx); cmd.CommandTimeout=Config.command_timeout;
-        foreach(object a in args){ OdbcParameter p=cmd.Parameters.Add("",OdbcType.NVarChar); p.Value=a==null?(object)DBNull.Value:a; }
+        foreach(object a in args){ OdbcParameter p=cmd.Parameters.Add("",OdbcType.NVarChar); p.Value=a==null?DBNull.Value:a; }
         return cmd;
     }
     public static string Friendly(Exception e){

@@ -29,10 +29,10 @@ namespace SyreVex {
  /// </summary>
  public sealed class MainForm:Form{readonly bool admin;readonly bool trayStart;FingerManagerDialog manager;bool switching,manageRequested;readonly Store store=new Store();Database database;LoginSession session,queueLogin;Scanner scanner;PostgresSender sender;Label status=new Label()
 , cloud=new Label(),pending=new Label(),person=new Label(),personCode=new Label(),outcome=new Label(),scanTime=new Label();FingerCanvas picture=new FingerCanvas();NotifyIcon tray;Card resultCard;readonly ToolTip tip=new ToolTip();bool exiting,connecting;string lastEvent;bool lastConfirmed;System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer();
-  public MainForm(bool isAdmin,bool startTray){string err;DbConfig loaded=DbConfig.LoadOptional(out err);database=new Database(loaded);admin=isAdmin;trayStart=startTray;Icon=admin?Theme.AdminIcon:Theme.ScanIcon;Text=admin?"SyreVex Admin • จัดการลายนิ้วมือ":"SyreVex Scan • ลงเวลาด้วยลายนิ้วมือ";Size=new Size(1120,760);MinimumSize=new Size(1020,680);StartPosition=FormStartPosition.CenterScreen;Font=new Font("Tahoma",12);BackColor=Theme.Canvas;AutoScaleMode=AutoScaleMode.Dpi;
+  public MainForm(bool isAdmin,bool startTray){string err;database=new Database(DbConfig.LoadOptional(out err));admin=isAdmin;trayStart=startTray;Icon=admin?Theme.AdminIcon:Theme.ScanIcon;Text=admin?"SyreVex Admin • จัดการลายนิ้วมือ":"SyreVex Scan • ลงเวลาด้วยลายนิ้วมือ";Size=new Size(1120,760);MinimumSize=new Size(1020,680);StartPosition=FormStartPosition.CenterScreen;Font=new Font("Tahoma",12);BackColor=Theme.Canvas;AutoScaleMode=AutoScaleMode.Dpi;
    var root=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(26),ColumnCount=1,RowCount=3,BackColor=Theme.Canvas};Controls.Add(root);root.RowStyles.Add(new RowStyle(SizeType.Absolute,84));root.RowStyles.Add(new RowStyle(SizeType.Absolute,110));root.RowStyles.Add(new RowStyle(SizeType.Percent,100));
    var header=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1};header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));header.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));root.Controls.Add(header,0,0);
-   var left=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false};left.Controls.Add((Control)Label(admin?"จัดการลายนิ้วมือ":"ระบบลงเวลาด้วยลายนิ้วมือ",23,Theme.Ink,true));left.Controls.Add((Control)Label("SyreVex  •  แตะนิ้วเพื่อลงเวลาทันที",11,Theme.Muted,false));header.Controls.Add(left,0,0);
+   var left=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false};left.Controls.Add(Label(admin?"จัดการลายนิ้วมือ":"ระบบลงเวลาด้วยลายนิ้วมือ",23,Theme.Ink,true));left.Controls.Add(Label("SyreVex  •  แตะนิ้วเพื่อลงเวลาทันที",11,Theme.Muted,false));header.Controls.Add(left,0,0);
    // The reload button reloads fingers only when a running scanner exists; otherwise it falls
    // through to Settings, which reconnects and logs in again.
    var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=true};root.Controls.Add(actions,0,1);if(admin)actions.Controls.Add(Button("จัดการนิ้ว",ShowManager));actions.Controls.Add(Button("ตั้งค่า PostgreSQL",Settings,false));actions.Controls.Add(Button("โหลดข้อมูลนิ้ว",delegate{if(!switching&&scanner!=null&&!scanner.IsStopped)scanner.Reload();else if(!switching)Settings();},false));actions.Controls.Add(Button("ดูรายการค้าง",ShowPending,false));actions.Controls.Add(Button("ออกจากระบบ",Logout,false));actions.Controls.Add(Button("ปิดโปรแกรม",Exit,false));actions.Controls.Add(Button("ซ่อนหน้าจอ",delegate{Hide();},false));
@@ -182,7 +182,7 @@ namespace SyreVex {
   /// The connection dialog calls this, and it falls back to queueLogin because Settings has already
   /// cleared session while it is open.
   /// </summary>
-  void ViewPendingStopped(){if(!ServicesStopped())throw new Exception("กรุณารอให้การสแกนและการส่งหยุดก่อนดูรายการค้าง");using(PendingDialog pd=new PendingDialog(store,database,session??queueLogin)){pd.ShowDialog(Form.ActiveForm??(IWin32Window)this);}}
+  void ViewPendingStopped(){if(!ServicesStopped())throw new Exception("กรุณารอให้การสแกนและการส่งหยุดก่อนดูรายการค้าง");using(PendingDialog pd=new PendingDialog(store,database,session??queueLogin)){pd.ShowDialog(Form.ActiveForm??this);}}
   /// <summary>
   /// The session is captured before StopServices clears it, and scanning restarts with it after the
   /// pending dialog closes.
@@ -193,7 +193,7 @@ namespace SyreVex {
   /// <summary>
   /// The confirmation defaults to the second button, so pressing Enter does not clear the queue.
   /// </summary>
-  void ClearPending(){if(!ServicesStopped())throw new Exception("กรุณารอให้เครื่องสแกนและการส่งข้อมูลหยุดก่อนเคลียร์คิว");int count=PendingCount();if(count==0)return;if(MessageBox.Show(Form.ActiveForm??(IWin32Window)this,"เคลียร์รายการค้างในเครื่องทั้งหมด "+count+" รายการหรือไม่?\n\nกรุณาตรวจรายการบน dashboard ก่อน โปรแกรมจะสำรองคิวเดิมไว้\nไม่ลบประวัติบนฐานข้อมูล และไม่บันทึกรายการเหล่านี้ย้อนหลัง","SyreVex • เคลียร์รายการค้าง",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;int cleared=store.ClearPendingWithBackup();pending.Text="";cloud.Text="เคลียร์รายการค้างแล้ว "+cleared+" รายการ";}
+  void ClearPending(){if(!ServicesStopped())throw new Exception("กรุณารอให้เครื่องสแกนและการส่งข้อมูลหยุดก่อนเคลียร์คิว");int count=PendingCount();if(count==0)return;if(MessageBox.Show(Form.ActiveForm??this,"เคลียร์รายการค้างในเครื่องทั้งหมด "+count+" รายการหรือไม่?\n\nกรุณาตรวจรายการบน dashboard ก่อน โปรแกรมจะสำรองคิวเดิมไว้\nไม่ลบประวัติบนฐานข้อมูล และไม่บันทึกรายการเหล่านี้ย้อนหลัง","SyreVex • เคลียร์รายการค้าง",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;int cleared=store.ClearPendingWithBackup();pending.Text="";cloud.Text="เคลียร์รายการค้างแล้ว "+cleared+" รายการ";}
   /// <summary>
   /// The setup dialog appears when it is forced or when no connection settings exist. A new
   /// Database is built when the dialog returns OK or the config was cleared. A tray start hides
