@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
+using System.Data.Odbc;
 using System.Web.Script.Serialization;
 
 namespace SyreVex
@@ -22,32 +23,32 @@ namespace SyreVex
         string Driver()
         {
             if (!String.IsNullOrWhiteSpace(Config.driver)) return Config.driver;
-            using (var root = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ODBC\ODBCINST.INI\ODBC Drivers"))
+            using (var root = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ODBC\ODBCINST.INI\ODBC Drivers"))
                 if (root != null) foreach (var n in root.GetValueNames())
                     if (n.IndexOf("PostgreSQL", StringComparison.OrdinalIgnoreCase) >= 0 && n.IndexOf("Unicode", StringComparison.OrdinalIgnoreCase) >= 0) return n;
             throw new Exception("ยังไม่มี PostgreSQL Unicode ODBC Driver ที่ตรงกับโปรแกรม " + (Environment.Is64BitProcess ? "x64" : "x86"));
         }
 
-        System.Data.Odbc.OdbcConnection Open()
+        OdbcConnection Open()
         {
-            var b = new System.Data.Odbc.OdbcConnectionStringBuilder();
+            var b = new OdbcConnectionStringBuilder();
             b["Driver"]=Driver(); b["Server"]=Config.host; b["Port"]=Config.port; b["Database"]=Config.database;
             b["Uid"]=Config.user; b["Pwd"]=Config.password; b["SSLmode"]=Config.sslmode; b["Timeout"]=Config.connection_timeout; b["LoginTimeout"]=Config.connection_timeout; b["UseServerSidePrepare"]=1;
-            var c=new System.Data.Odbc.OdbcConnection(b.ConnectionString);
+            var c=new OdbcConnection(b.ConnectionString);
             try { c.Open(); return c; } catch { c.Dispose(); throw; }
         }
 
-        System.Data.Odbc.OdbcCommand Command(System.Data.Odbc.OdbcConnection c, System.Data.Odbc.OdbcTransaction tx, string sql, params object[] args)
+        OdbcCommand Command(OdbcConnection c, OdbcTransaction tx, string sql, params object[] args)
         {
-            var q=new System.Data.Odbc.OdbcCommand(sql,c,tx); q.CommandTimeout=Config.command_timeout;
-            foreach(var a in args){var p=q.Parameters.Add("",System.Data.Odbc.OdbcType.NVarChar); p.Value=a??DBNull.Value;}
+            var q=new OdbcCommand(sql,c,tx); q.CommandTimeout=Config.command_timeout;
+            foreach(var a in args){var p=q.Parameters.Add("",OdbcType.NVarChar); p.Value=a??DBNull.Value;}
             return q;
         }
 
         public static string Friendly(Exception e)
         {
-            var o=e as System.Data.Odbc.OdbcException; if(o==null) return e.Message;
-            foreach(System.Data.Odbc.OdbcError r in o.Errors)
+            var o=e as OdbcException; if(o==null) return e.Message;
+            foreach(OdbcError r in o.Errors)
             {
                 if(r.SQLState=="IM002"||r.SQLState=="IM003") return "ไม่พบ ODBC Driver ที่ตรงกับ x86/x64 กรุณาติดตั้ง PostgreSQL Unicode Driver";
                 if(r.SQLState=="28000"||r.SQLState=="28P01") return "Username/Password ฐานข้อมูลไม่ถูกต้อง หรือเซิร์ฟเวอร์ยังไม่อนุญาตเครื่องนี้";
@@ -99,7 +100,7 @@ namespace SyreVex
         {
             if(session==null || !session.FingerAdmin || String.IsNullOrWhiteSpace(session.Username) || String.IsNullOrWhiteSpace(session.Branch)) throw new FingerPermissionException();
         }
-        void RequireFingerPermission(System.Data.Odbc.OdbcConnection c,System.Data.Odbc.OdbcTransaction tx,LoginSession session)
+        void RequireFingerPermission(OdbcConnection c,OdbcTransaction tx,LoginSession session)
         {
             CheckAdminSession(session);
             using(var q=Command(c,tx,"SELECT 1 FROM username WHERE username=? AND branchno=? AND finger='Y' LIMIT 1",session.Username,session.Branch))
@@ -125,16 +126,16 @@ namespace SyreVex
                 }
             return list;
         }
-        void Lock(System.Data.Odbc.OdbcConnection c,System.Data.Odbc.OdbcTransaction tx,string scope)
+        void Lock(OdbcConnection c,OdbcTransaction tx,string scope)
         {
             using(var q=Command(c,tx,"SELECT pg_advisory_xact_lock(hashtext(?))",scope))q.ExecuteNonQuery();
         }
-        string EmployeeName(System.Data.Odbc.OdbcConnection c,System.Data.Odbc.OdbcTransaction tx,string code)
+        string EmployeeName(OdbcConnection c,OdbcTransaction tx,string code)
         {
             using(var q=Command(c,tx,"SELECT concat_ws(' ',prefix,empfname,emplname) FROM employee WHERE empno=?",code))
             { var v=q.ExecuteScalar(); if(v==null||v==DBNull.Value)throw new Exception("ไม่พบรหัสพนักงานในฐานข้อมูล"); return Convert.ToString(v);}
         }
-        void Allowed(System.Data.Odbc.OdbcConnection c,System.Data.Odbc.OdbcTransaction tx,string code,string branch)
+        void Allowed(OdbcConnection c,OdbcTransaction tx,string code,string branch)
         {
             using(var q=Command(c,tx,"SELECT 1 FROM empbranchfinger WHERE empno=? AND branchfinger=? LIMIT 1",code,branch))
                 if(q.ExecuteScalar()==null)throw new Exception("พนักงานยังไม่มีสิทธิ์สแกนที่สาขานี้ใน empbranchfinger");

@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -252,8 +254,8 @@ namespace SyreVex {
       notice="";
       try{
         if(File.Exists(SavedPath)){
-          byte[] decrypted=System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(SavedPath),null,System.Security.Cryptography.DataProtectionScope.CurrentUser);
-          return new JavaScriptSerializer().Deserialize<DbConfig>(System.Text.Encoding.UTF8.GetString(decrypted))??new DbConfig();
+          byte[] decrypted=ProtectedData.Unprotect(File.ReadAllBytes(SavedPath),null,DataProtectionScope.CurrentUser);
+          return new JavaScriptSerializer().Deserialize<DbConfig>(Encoding.UTF8.GetString(decrypted))??new DbConfig();
         }
         if(File.Exists(Path))return new JavaScriptSerializer().Deserialize<DbConfig>(File.ReadAllText(Path))??new DbConfig();
       }catch{notice="อ่านค่าที่บันทึกไว้ไม่ได้ กรุณากรอกใหม่ ข้อมูลเดิมยังไม่ถูกลบ";}
@@ -272,7 +274,7 @@ namespace SyreVex {
       string path=SavedPath;
       Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
       string json=new JavaScriptSerializer().Serialize(this);
-      byte[] encrypted=System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(json),null,System.Security.Cryptography.DataProtectionScope.CurrentUser);
+      byte[] encrypted=ProtectedData.Protect(Encoding.UTF8.GetBytes(json),null,DataProtectionScope.CurrentUser);
       using(var stream=new FileStream(path+".tmp",FileMode.Create,FileAccess.Write,FileShare.None)){
         stream.Write(encrypted,0,encrypted.Length);stream.Flush(true);
       }

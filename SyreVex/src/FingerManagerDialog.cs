@@ -191,7 +191,7 @@ namespace SyreVex {
             string value = code.Text.Trim();
             if (value.Length == 0) { MessageBox.Show(this, "กรุณากรอกรหัสพนักงาน", "SyreVex"); code.Focus(); return; }
             if (ExistingSelected() != null) { MessageBox.Show(this, "นิ้วตำแหน่งนี้มีข้อมูลแล้ว เลือกนิ้วอื่น หรือกดลบนิ้วที่เลือกก่อน", "SyreVex"); return; }
-            status.Text = "กำลังตรวจสอบพนักงาน • " + FingerManagerDialog.FingerLabel(selectedSlot);
+            status.Text = "กำลังตรวจสอบพนักงาน • " + FingerLabel(selectedSlot);
             scanner.Enroll(new Finger { Code = value, Slot = selectedSlot });
         }
         /// <summary>
@@ -199,7 +199,7 @@ namespace SyreVex {
         /// </summary>
         private void DeleteSelected() {
             Finger finger = ExistingSelected(); if (finger == null) return;
-            if (MessageBox.Show(this, "ลบ " + FingerManagerDialog.FingerLabel(finger.Slot) + " ของ " + finger.Code + " • " + finger.Name + "?", "ยืนยันลบลายนิ้วมือ", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
+            if (MessageBox.Show(this, "ลบ " + FingerLabel(finger.Slot) + " ของ " + finger.Code + " • " + finger.Name + "?", "ยืนยันลบลายนิ้วมือ", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                 scanner.Delete(finger.Id);
         }
         /// <summary>
@@ -228,7 +228,7 @@ namespace SyreVex {
                     string search = code.Text.Trim();
                     foreach (var finger in store.Data.Fingers) {
                         if (search.Length != 0 && finger.Code != search) continue;
-                        int index = grid.Rows.Add(finger.Id, finger.Code, finger.Name, FingerManagerDialog.FingerLabel(finger.Slot));
+                        int index = grid.Rows.Add(finger.Id, finger.Code, finger.Name, FingerLabel(finger.Slot));
                         grid.Rows[index].Tag = finger;
                     }
                     // The name comes from any stored fingerprint with this code; if none exists,
@@ -258,7 +258,7 @@ namespace SyreVex {
                     fingers[i].FlatAppearance.BorderColor = selected ? Color.FromArgb(31, 107, 191) : Color.FromArgb(215, 228, 236);
                 }
             }
-            selection.Text = "เลือก: " + FingerManagerDialog.FingerLabel(selectedSlot) + "   •   สีน้ำเงิน = นิ้วที่เลือก / สีเขียว = มีข้อมูลแล้ว";
+            selection.Text = "เลือก: " + FingerLabel(selectedSlot) + "   •   สีน้ำเงิน = นิ้วที่เลือก / สีเขียว = มีข้อมูลแล้ว";
         }
     }
 }
