@@ -238,13 +238,13 @@ namespace SyreVex {
     public int port=5432,connection_timeout=10,command_timeout=15,match_threshold=60,cooldown_seconds=5,max_replay_age_seconds=30;
     public bool allow_delayed_replay=false;
     public static string Path{get{
-      string old=System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"config.json");
+      string app=System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"config.json");
       DirectoryInfo bin=new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
       if(bin.Parent!=null&&bin.Parent.Parent!=null){
         string project=System.IO.Path.Combine(bin.Parent.Parent.FullName,"config.json");
         if(File.Exists(project))return project;
       }
-      return old;
+      return app;
     }}
     public static string SavedPath{get{
       return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
