@@ -103,7 +103,7 @@ namespace SyreVex {
         }catch(Exception ex){result.Text=ex.Message;result.ForeColor=Color.FromArgb(181,76,48);RefreshQueue();}
       };
       main.Controls.Add(result,0,10);main.SetColumnSpan(result,2);main.RowStyles.Add(new RowStyle(SizeType.Percent,100));
-      reset.Click+=new EventHandler(delegate(object sender, EventArgs args) {
+      reset.Click+=delegate(object sender, EventArgs args) {
                 if (busy)
                     return;
                 if (MessageBox.Show(this, "ล้าง Host, Database, User และ Password ที่โปรแกรมจำไว้หรือไม่?\nต้องตั้งค่าการเชื่อมต่อใหม่ก่อนใช้งานครั้งถัดไป\nรายการค้างและลายนิ้วมือจะยังอยู่เหมือนเดิม",
@@ -128,7 +128,7 @@ namespace SyreVex {
                     result.ForeColor = Color.FromArgb(181, 76, 48);
                     result.Text = ex.Message;
                 }
-            });
+            };
       var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false};
       buttons.Controls.Add(test);buttons.Controls.Add(apply);
       var driverButton=new ModernButton{Text="ดาวน์โหลด Driver",Width=180};
@@ -136,7 +136,7 @@ namespace SyreVex {
       buttons.Controls.Add(driverButton);
       main.Controls.Add(buttons,0,11);main.SetColumnSpan(buttons,2);main.RowStyles.Add(new RowStyle(SizeType.Absolute,54));
       apply.Enabled=false;
-      test.Click+=new EventHandler(delegate(object sender, EventArgs args) {
+      test.Click+=delegate(object sender, EventArgs args) {
                 if (busy)
                     return;
                 DbConfig candidate;
@@ -174,8 +174,8 @@ namespace SyreVex {
                         });
                     }
                 });
-            });
-      apply.Click+=new EventHandler(delegate(object sender, EventArgs args) {
+            };
+      apply.Click+=delegate(object sender, EventArgs args) {
                 try {
                     DbConfig cfg = Read();
                     if (tested != Signature(cfg)) {
@@ -204,14 +204,13 @@ namespace SyreVex {
                     result.ForeColor = Color.FromArgb(181, 76, 48);
                     result.Text = ex.Message;
                 }
-            });
-      FormClosing+=new FormClosingEventHandler(
-                delegate(object sender, FormClosingEventArgs e) {
+            };
+      FormClosing+=delegate(object sender, FormClosingEventArgs e) {
                     if (busy) {
                         e.Cancel = true;
                         result.Text = "กำลังทดสอบ กรุณารอจนเสร็จ หรือครบเวลารอการเชื่อมต่อ";
                     }
-                });
+                };
     }
 
     DbConfig Read(){return new DbConfig{host=host.Text.Trim(),port=(int)port.Value,database=dbname.Text.Trim(),

@@ -57,7 +57,7 @@ namespace SyreVex {
                 busy = true; submit.Enabled = false; message.Text = "กำลังเชื่อมต่อฐานข้อมูลและโหลดลายนิ้วมือ…";
                 // Login and LoadFingers run in this order off the UI thread, and the fingerprint
                 // load receives the session that Login returned.
-                ThreadPool.QueueUserWorkItem(new WaitCallback(_ => {
+                ThreadPool.QueueUserWorkItem(_ => {
                     try {
                         var login = database.Login(u, pw, admin);
                         var fingers = database.LoadFingers(login);
@@ -71,7 +71,7 @@ namespace SyreVex {
                         // reset for another try.
                         try { BeginInvoke((MethodInvoker)(() => { message.Text = Database.Friendly(ex); busy = false; submit.Enabled = true; })); } catch (InvalidOperationException) {}
                     }
-                }));
+                });
             };
         }
     }
