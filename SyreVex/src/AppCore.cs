@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
-using System.Web.Script.Serialization;
 
 namespace SyreVex
 {

@@ -8,18 +8,9 @@
  * runs only after both services report IsStopped.
  */
 using System;
-using System.Collections.Concurrent;
-using System.Data;
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Drawing.Drawing2D;
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Security.Principal;
-using Microsoft.Win32;
 
 namespace SyreVex {
  /// <summary>
